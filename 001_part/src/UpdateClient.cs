@@ -12,7 +12,7 @@ static class ClientUpdate {
  public static string PublicKey(){using(var r=new StreamReader(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("update-public-key.xml"))) return r.ReadToEnd();}
  static HttpClient Http(){return new HttpClient(new HttpClientHandler{UseProxy=false,AllowAutoRedirect=false}){Timeout=TimeSpan.FromMinutes(10)};}
  /// <summary>获取签名发布清单，远端错误报告为检查失败，失败状态绝不当作无更新。</summary>
- public static async System.Threading.Tasks.Task<AvailableUpdate> Check(System.Threading.CancellationToken cancellation){
+ public static async System.Threading.Tasks.Task<AvailableUpdate> Check(System.Threading.CancellationToken cancellation=default(System.Threading.CancellationToken)){
   using(var http=Http()){using(var timeout=System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellation)){
   timeout.CancelAfter(TimeSpan.FromSeconds(20));
   using(var response=await http.GetAsync(Latest+"?t="+DateTime.UtcNow.Ticks,HttpCompletionOption.ResponseHeadersRead,timeout.Token)){response.EnsureSuccessStatusCode();using(timeout.Token.Register(response.Dispose))using(var body=await response.Content.ReadAsStreamAsync()){
