@@ -443,7 +443,9 @@ internal class ClientForm : Form {
     }
 
     private void OpenWeb() {
-        Process.Start(new ProcessStartInfo(Server) { UseShellExecute = true });
+        try { Process.Start(new ProcessStartInfo(Server) { UseShellExecute = true }); }
+        // Mono opens no URL by shell execute: the desktop's default browser through xdg-open.
+        catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", Server); }
     }
 
     private async Task<Dictionary<string, object>> EnsureBackend(CancellationToken cancellation = default(CancellationToken)) {
