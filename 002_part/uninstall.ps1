@@ -1,7 +1,6 @@
 # Removes what the installer and ClientPreferences add: the Run value, the shortcuts, the uninstall
 # entry and the install folder (this script's own folder).
 $root = Split-Path -Parent $MyInvocation.MyCommand.Path
-Get-Process AI-Workbench-Client -ErrorAction SilentlyContinue | Where-Object { $_.Path -eq (Join-Path $root 'AI-Workbench-Client.exe') } | Stop-Process -Force
 Remove-ItemProperty -Path 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Run' -Name 'PrilevoAIWorkbench' -ErrorAction SilentlyContinue
 foreach ($folder in @([Environment]::GetFolderPath('DesktopDirectory'), [Environment]::GetFolderPath('Programs'))) {
     if ($folder) { Remove-Item -LiteralPath (Join-Path $folder 'PrilevoAI.url') -ErrorAction SilentlyContinue }

@@ -11,7 +11,7 @@ internal class LocalWorkbench : Form {
         Icon = icon;
         ClientSize = new Size(1100, 720);
         StartPosition = FormStartPosition.CenterScreen;
-        var browser = new WebBrowser { Dock = DockStyle.Fill, ScriptErrorsSuppressed = true };
+        var browser = new WebBrowser { Dock = DockStyle.Fill };
         Controls.Add(browser);
         browser.Navigate("http://127.0.0.1:19180/");
     }
