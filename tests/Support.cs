@@ -42,14 +42,10 @@ static class Support {
         return root;
     }
 
-    public static Process Start(string file, string arguments, params string[] environment) {
+    public static int Run(string file, string arguments, params string[] environment) {
         var info = new ProcessStartInfo("mono", "\"" + file + "\" " + arguments) { UseShellExecute = false };
         for (var i = 0; i < environment.Length; i += 2) info.EnvironmentVariables[environment[i]] = environment[i + 1];
-        return Process.Start(info);
-    }
-
-    public static int Run(string file, string arguments, params string[] environment) {
-        using (var process = Start(file, arguments, environment)) {
+        using (var process = Process.Start(info)) {
             Assert.True(process.WaitForExit(120000), file + " did not exit");
             return process.ExitCode;
         }
@@ -85,14 +81,11 @@ static class Support {
         Process.GetProcessById(Convert.ToInt32(Json(state)["pid"])).Kill();
     }
 
-    // Shuts down whatever backend answers on 19180, as the client's quit does.
+    // Shuts down whatever backend answers on 19180 through the client's own quit.
     public static void StopBackend() {
         try {
-            var token = (string)UpdateJson.Read<Dictionary<string, object>>(Backend("/api/bootstrap"))["token"];
-            using (var http = new HttpClient()) {
-                http.DefaultRequestHeaders.Add("X-Workbench-Token", token);
-                http.PostAsync("http://127.0.0.1:19180/api/shutdown", new StringContent("{}")).Wait();
-            }
+            var machine = (Dictionary<string, object>)UpdateJson.Read<Dictionary<string, object>>(Backend("/api/bootstrap"))["machine"];
+            ClientTransport.ShutdownIfIdle("http://127.0.0.1:19180", (string)machine["id"]).Wait();
             Wait(() => { try { Backend("/api/bootstrap"); return false; } catch { return true; } }, 10);
         } catch { }
     }
@@ -124,10 +117,8 @@ static class Ui {
 
 sealed class Client : IDisposable {
     public readonly ClientForm Form;
-    public readonly string Root;
 
     public Client(string root, bool hide = false, string health = null) {
-        Root = root;
         Program.Root = root;
         Program.Config = Path.Combine(root, "data", "cloud.json");
         Form = Ui.Run(() => {
