@@ -156,7 +156,7 @@ public class ClientTests {
         var root = LoggedIn();
         using (var client = new Client(root, hide: true)) {
             Assert.True(client.Shows("status", "已连接 https://ai.workbench.example：账号 alice"));
-            Assert.True(Support.Wait(() => Ui.Run(() => client.Get<NotifyIcon>("tray").Text) == ClientShellPolicy.Tooltip("alice")));
+            Assert.True(Support.Wait(() => Ui.Run(() => client.Get<NotifyIcon>("tray").Text) == "PrilevoAI · alice"));
             Assert.True((bool)Support.Json(Path.Combine(root, "data", "tray-state.json"))["authenticated"]);
             client.Get<Process>("agent").Kill();
             Assert.True(client.Shows("status", "云端连接已停止"));

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -6,7 +7,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
-// Jobs 21 and 22: the installer, from its window and quiet.
+// Jobs 21 to 23: the installer, from its window and quiet, and the uninstall script.
 public class SetupTests {
     static readonly string Setup = Path.Combine(Support.Layout, "setup", "AI-Workbench-Setup.exe");
 
@@ -50,5 +51,22 @@ public class SetupTests {
         File.WriteAllText(Path.Combine(home, "blocked", "PrilevoAIWorkbench"), "");
         Assert.Equal(1, Support.Run(Setup, "/quiet", "HOME", home, "XDG_DATA_HOME", Path.Combine(home, "blocked"), "TMPDIR", home));
         Assert.True(File.Exists(Path.Combine(home, "prilevo-ai-install-error.txt")));
+    }
+
+    [Fact]
+    public void UninstallScriptRemovesTheInstallFolderAndTheShortcut() {
+        var home = Support.Temp();
+        Assert.Equal(0, Support.Run(Setup, "/quiet", "HOME", home, "XDG_DATA_HOME", Path.Combine(home, "data")));
+        var root = Path.Combine(home, "data", "PrilevoAIWorkbench");
+        Support.KillClient(root);
+        var info = new ProcessStartInfo("pwsh", "-NoProfile -ExecutionPolicy Bypass -File \"" + Path.Combine(root, "uninstall.ps1") + "\"") { UseShellExecute = false };
+        info.EnvironmentVariables["HOME"] = home;
+        info.EnvironmentVariables["TEMP"] = home;
+        using (var process = Process.Start(info)) {
+            Assert.True(process.WaitForExit(60000));
+            Assert.Equal(0, process.ExitCode);
+        }
+        Assert.False(Directory.Exists(root));
+        Assert.False(File.Exists(Path.Combine(home, "Desktop", "PrilevoAI.url")));
     }
 }
