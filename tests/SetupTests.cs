@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -59,13 +58,7 @@ public class SetupTests {
         Assert.Equal(0, Support.Run(Setup, "/quiet", "HOME", home, "XDG_DATA_HOME", Path.Combine(home, "data")));
         var root = Path.Combine(home, "data", "PrilevoAIWorkbench");
         Support.KillClient(root);
-        var info = new ProcessStartInfo("pwsh", "-NoProfile -ExecutionPolicy Bypass -File \"" + Path.Combine(root, "uninstall.ps1") + "\"") { UseShellExecute = false };
-        info.EnvironmentVariables["HOME"] = home;
-        info.EnvironmentVariables["TEMP"] = home;
-        using (var process = Process.Start(info)) {
-            Assert.True(process.WaitForExit(60000));
-            Assert.Equal(0, process.ExitCode);
-        }
+        Assert.Equal(0, Support.Exec("pwsh", "-NoProfile -ExecutionPolicy Bypass -File \"" + Path.Combine(root, "uninstall.ps1") + "\"", "HOME", home, "TEMP", home));
         Assert.False(Directory.Exists(root));
         Assert.False(File.Exists(Path.Combine(home, "Desktop", "PrilevoAI.url")));
     }

@@ -43,10 +43,15 @@ static class Support {
     }
 
     public static int Run(string file, string arguments, params string[] environment) {
-        var info = new ProcessStartInfo("mono", "\"" + file + "\" " + arguments) { UseShellExecute = false };
+        return Exec("mono", "\"" + file + "\" " + arguments, environment);
+    }
+
+    // Runs a program with environment variables given as name, value pairs; returns its exit code.
+    public static int Exec(string program, string arguments, params string[] environment) {
+        var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false };
         for (var i = 0; i < environment.Length; i += 2) info.EnvironmentVariables[environment[i]] = environment[i + 1];
         using (var process = Process.Start(info)) {
-            Assert.True(process.WaitForExit(120000), file + " did not exit");
+            Assert.True(process.WaitForExit(120000), program + " " + arguments + " did not exit");
             return process.ExitCode;
         }
     }
