@@ -29,6 +29,10 @@ public class ClientTests {
             Thread.Sleep(2000);
             Assert.False(client.WorkbenchVisible() || Ui.Run(() => client.Form.Visible));
             Assert.True(Support.Wait(() => (bool)Support.Json(Path.Combine(root, "data", "tray-state.json"))["authenticated"]));
+            // Signing out of Windows closes the tray client instead of being refused.
+            var sessionEnd = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+            Ui.Run(() => typeof(Form).GetMethod("OnFormClosing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(client.Form, new object[] { sessionEnd }));
+            Assert.False(sessionEnd.Cancel);
         }
     }
 
@@ -41,6 +45,16 @@ public class ClientTests {
             Assert.True(client.Shows("status", "请填写用户名、密码和电脑名称"));
             client.Login("alice", "wrong");
             Assert.True(client.Shows("status", "用户名或密码错误"));
+            // A server that fails with an empty body is a failed request.
+            var gateway = new System.Net.HttpListener();
+            gateway.Prefixes.Add("http://127.0.0.1:19181/");
+            gateway.Start();
+            gateway.BeginGetContext(r => { var context = gateway.EndGetContext(r); context.Response.StatusCode = 502; context.Response.Close(); }, null);
+            client.Set("Server", "http://127.0.0.1:19181");
+            client.Login("alice", "alice-password");
+            Assert.True(client.Shows("status", "请求失败"));
+            gateway.Stop();
+            client.Set("Server", "https://service.example");
             client.Login("alice", "alice-password");
             Assert.True(Support.Wait(client.WorkbenchVisible));
             var config = Support.Json(Path.Combine(root, "data", "cloud.json"));

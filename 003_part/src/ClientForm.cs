@@ -130,6 +130,7 @@ internal class ClientForm : Form {
         menu.Items.Add("退出 PrilevoAI", null, (s, e) => { quitting = true; Close(); });
         tray.ContextMenuStrip = menu;
         FormClosing += async (s, e) => {
+            if (e.CloseReason == CloseReason.WindowsShutDown) { quitting = true; exitReady = true; }
             if (!quitting) {
                 e.Cancel = true;
                 Hide();
@@ -457,7 +458,7 @@ internal class ClientForm : Form {
                 try {
                     var body = await http.GetStringAsync("http://127.0.0.1:19180/api/bootstrap");
                     var domain = Program.Json.Deserialize<Dictionary<string, object>>(body);
-                    if (!domain.ContainsKey("app_id") || (string)domain["app_id"] != "local-ai-workbench")
+                    if (domain == null || !domain.ContainsKey("app_id") || (string)domain["app_id"] != "local-ai-workbench")
                         throw new Exception("端口 19180 被其他应用占用");
                     if (backend != null && !backend.HasExited)
                         backendMachine = (string)((Dictionary<string, object>)domain["machine"])["id"];

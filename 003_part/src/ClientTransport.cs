@@ -16,7 +16,7 @@ static class ClientTransport {
    if(token!=null)http.DefaultRequestHeaders.Add("Authorization","Bearer "+token);
    var r=await http.PostAsync(server+path,new StringContent(Json.Serialize(body),Encoding.UTF8,"application/json"));
    var text=await r.Content.ReadAsStringAsync();var data=new Dictionary<string,object>();
-   try{data=Json.Deserialize<Dictionary<string,object>>(text);}catch{throw new ServiceException(r.StatusCode,"服务器返回异常，请稍后再试");}
+   try{data=Json.Deserialize<Dictionary<string,object>>(text)??data;}catch{throw new ServiceException(r.StatusCode,"服务器返回异常，请稍后再试");}
    if(!r.IsSuccessStatusCode)throw new ServiceException(r.StatusCode,data.ContainsKey("error")?(string)data["error"]:"请求失败");
    return data;
   }
