@@ -190,7 +190,8 @@ static class Updater
                         starter.WaitForExit(6000);
                     }
                     UpdateHealth.StopOwnedProbeBackend(Root, request.health);
-                    if (File.Exists(Path.Combine(Root, "data", "update-pending.json")))
+                    string pendingPath = Path.Combine(Root, "data", "update-pending.json");
+                    if (File.Exists(pendingPath) && UpdateJson.Read<UpdatePending>(File.ReadAllText(pendingPath)).work == txn.Work)
                     {
                         txn.Rollback();
                         Result(false, "更新未完成，已恢复旧版：" + error.Message);
