@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 internal class ClientForm : Form {
     private readonly TextBox username = new TextBox();
@@ -63,9 +62,8 @@ internal class ClientForm : Form {
 
         Controls.Add(new PictureBox { Image = Icon.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom,
             Location = new Point(32, 22), Size = new Size(48, 48) });
-        var title = new Label { Text = "PrilevoAI", Font = new Font(Font.FontFamily, 23), AutoSize = true,
-            Location = new Point(94, 25), ForeColor = Color.FromArgb(86, 44, 145) };
-        Controls.Add(title);
+        Controls.Add(new Label { Text = "PrilevoAI", Font = new Font(Font.FontFamily, 23), AutoSize = true,
+            Location = new Point(94, 25), ForeColor = Color.FromArgb(86, 44, 145) });
         Controls.Add(new Label { Text = "登录一次，连接你的电脑与 AI。关闭窗口后保持后台运行。",
             AutoSize = true, Location = new Point(32, 80), ForeColor = Color.DimGray });
         AddField("用户名", username, 110);
@@ -380,7 +378,7 @@ internal class ClientForm : Form {
         updateCancellation = new CancellationTokenSource();
         updateButton.Text = "取消更新";
         var stoppedForUpdate = false;
-        string updateMarker = null;
+        string updateWork = null;
 
         try {
             try {
@@ -395,9 +393,8 @@ internal class ClientForm : Form {
                     updateStatus.Text = "本次为重大升级，请打开网页下载安装最新版。";
                     return;
                 }
-                var markerPath = await ClientUpdate.Download(Program.Root, update,
+                updateWork = await ClientUpdate.Download(Program.Root, update,
                     message => updateStatus.Text = message, cancellation);
-                updateMarker = markerPath;
 
                 if (File.Exists(Program.Config)) {
                     while (await ClientTransport.HasActiveJobs("http://127.0.0.1:19180")) {
@@ -408,7 +405,7 @@ internal class ClientForm : Form {
                 cancellation.ThrowIfCancellationRequested();
                 updateButton.Enabled = false;
                 updateStatus.Text = "正在验证并准备更新，稍后自动重新连接…";
-                await ClientUpdate.StartUpdater(markerPath);
+                await ClientUpdate.StartUpdater(updateWork);
                 StopAgent();
                 stoppedForUpdate = true;
                 await StopOwnedBackend();
@@ -420,8 +417,8 @@ internal class ClientForm : Form {
             } catch (Exception x) {
                 updateStatus.Text = updateCancellation.IsCancellationRequested
                     ? "已取消本次更新，当前版本未改变。" : "更新未完成：" + x.Message;
-                if (updateMarker != null) {
-                    try { File.WriteAllText(Path.Combine(updateMarker, "cancel"), "cancel"); }
+                if (updateWork != null) {
+                    try { File.WriteAllText(Path.Combine(updateWork, "cancel"), "cancel"); }
                     catch { }
                 }
             }
@@ -457,12 +454,12 @@ internal class ClientForm : Form {
                 cancellation.ThrowIfCancellationRequested();
                 try {
                     var body = await http.GetStringAsync("http://127.0.0.1:19180/api/bootstrap");
-                    var domain = Program.Json.Deserialize<Dictionary<string, object>>(body);
-                    if (domain == null || !domain.ContainsKey("app_id") || (string)domain["app_id"] != "local-ai-workbench")
+                    var bootstrap = Program.Json.Deserialize<Dictionary<string, object>>(body);
+                    if (bootstrap == null || !bootstrap.ContainsKey("app_id") || (string)bootstrap["app_id"] != "local-ai-workbench")
                         throw new Exception("端口 19180 被其他应用占用");
                     if (backend != null && !backend.HasExited)
-                        backendMachine = (string)((Dictionary<string, object>)domain["machine"])["id"];
-                    return domain;
+                        backendMachine = (string)((Dictionary<string, object>)bootstrap["machine"])["id"];
+                    return bootstrap;
                 } catch (HttpRequestException) {
                     if (attempt == 0) backend = StartPython("-m workbench.desktop_backend");
                 } catch (TaskCanceledException) {}
@@ -538,8 +535,8 @@ internal class ClientForm : Form {
                     || string.IsNullOrWhiteSpace(alias.Text))
                 throw new Exception("请填写用户名、密码和电脑名称");
             status.Text = "正在登录并连接…";
-            var domain = await EnsureBackend();
-            var machine = (Dictionary<string, object>)domain["machine"];
+            var bootstrap = await EnsureBackend();
+            var machine = (Dictionary<string, object>)bootstrap["machine"];
             if (File.Exists(Program.Config)) {
                 var existing = ReadConfig();
                 if ((string)existing["username"] != username.Text.Trim()) {

@@ -40,10 +40,10 @@ static class ClientTransport {
   using(var h=new HttpClientHandler{UseProxy=false,AllowAutoRedirect=false})
   using(var http=new HttpClient(h)){
    http.Timeout=TimeSpan.FromSeconds(5);
-   var s=Json.Deserialize<Dictionary<string,object>>(await http.GetStringAsync(local+"/api/bootstrap"));
-   var m=(Dictionary<string,object>)s["machine"];if((string)m["id"]!=expectedMachine)throw new Exception("本机服务身份已变化，保持后台运行");
+   var bootstrap=Json.Deserialize<Dictionary<string,object>>(await http.GetStringAsync(local+"/api/bootstrap"));
+   var machine=(Dictionary<string,object>)bootstrap["machine"];if((string)machine["id"]!=expectedMachine)throw new Exception("本机服务身份已变化，保持后台运行");
    if(await HasActiveJobs(local))throw new Exception("还有 AI 任务正在执行，请完成任务后再退出客户端。");
-   http.DefaultRequestHeaders.Add("X-Workbench-Token",(string)s["token"]);
+   http.DefaultRequestHeaders.Add("X-Workbench-Token",(string)bootstrap["token"]);
    using(var r=await http.PostAsync(local+"/api/shutdown",new StringContent("{}",Encoding.UTF8,"application/json")))if(!r.IsSuccessStatusCode)throw new Exception("后台暂时无法关闭，请等待任务完成后再退出。");
   }
  }
