@@ -36,15 +36,15 @@ class Setup : Form {
     Setup(bool silent) {
         quiet = silent;
         Text = "安装 PrilevoAI";
-        Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+        Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         ClientSize = new Size(480, 300);
         Font = new Font("Microsoft YaHei UI", 10);
-        BackColor = System.Drawing.Color.FromArgb(247, 244, 251);
+        BackColor = Color.FromArgb(247, 244, 251);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
-        Controls.Add(new PictureBox { Image = Icon.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom, Location = new System.Drawing.Point(28, 24), Size = new Size(48, 48) });
-        Controls.Add(new Label { Text = "PrilevoAI · AI 工作台", Font = new System.Drawing.Font(Font.FontFamily, 18), ForeColor = System.Drawing.Color.FromArgb(86, 44, 145), AutoSize = true, Location = new System.Drawing.Point(88, 32) });
+        Controls.Add(new PictureBox { Image = Icon.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom, Location = new Point(28, 24), Size = new Size(48, 48) });
+        Controls.Add(new Label { Text = "PrilevoAI · AI 工作台", Font = new Font(Font.FontFamily, 18), ForeColor = Color.FromArgb(86, 44, 145), AutoSize = true, Location = new Point(88, 32) });
         message.SetBounds(30, 90, 420, 125);
         message.Text = "连接 Codex、Hermes、DeepSeek Harness、豆包与元宝。\r\n\r\n安装后默认开机启动，平时仅驻留托盘。\r\n双击托盘登录并打开本地工作台；登录一次即可。\r\n可在托盘右键菜单关闭自启或退出。";
         Controls.Add(message);
