@@ -389,7 +389,7 @@ internal class ClientForm : Form {
                     updateStatus.Text = "已是最新版本，无需更新。";
                     return;
                 }
-                if (update.release.minUpdater > 1) {
+                if (update.release.minUpdater > ClientUpdate.Protocol) {
                     updateStatus.Text = "本次为重大升级，请打开网页下载安装最新版。";
                     return;
                 }

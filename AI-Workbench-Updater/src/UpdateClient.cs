@@ -3,31 +3,34 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
+using System.Reflection;
 using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 static class ClientUpdate {
  public const int Protocol=1;
  const string Latest="https://updates.example/downloads/updates/latest.json";
- public static string PublicKey(){using(var r=new StreamReader(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("update-public-key.xml"))) return r.ReadToEnd();}
+ public static string PublicKey(){using(var r=new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("update-public-key.xml"))) return r.ReadToEnd();}
  static HttpClient Http(){return new HttpClient(new HttpClientHandler{UseProxy=false,AllowAutoRedirect=false}){Timeout=TimeSpan.FromMinutes(10)};}
  /// <summary>获取签名发布清单，远端错误报告为检查失败，失败状态绝不当作无更新。</summary>
- public static async System.Threading.Tasks.Task<AvailableUpdate> Check(System.Threading.CancellationToken cancellation=default(System.Threading.CancellationToken)){
-  using(var http=Http()){using(var timeout=System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellation)){
+ public static async Task<AvailableUpdate> Check(CancellationToken cancellation=default(CancellationToken)){
+  using(var http=Http()){using(var timeout=CancellationTokenSource.CreateLinkedTokenSource(cancellation)){
   timeout.CancelAfter(TimeSpan.FromSeconds(20));
   using(var response=await http.GetAsync(Latest+"?t="+DateTime.UtcNow.Ticks,HttpCompletionOption.ResponseHeadersRead,timeout.Token)){response.EnsureSuccessStatusCode();using(timeout.Token.Register(response.Dispose))using(var body=await response.Content.ReadAsStreamAsync()){
    using(var buffer=new MemoryStream()){byte[] chunk=new byte[8192];int count;while((count=await body.ReadAsync(chunk,0,chunk.Length,timeout.Token))>0){if(buffer.Length+count>131072)throw new InvalidDataException("版本清单过大");
      buffer.Write(chunk,0,count);}
-     string data=System.Text.Encoding.UTF8.GetString(buffer.ToArray());return new AvailableUpdate{release=UpdateRelease.ParseSigned(data,PublicKey()),envelope=data};
+     string data=Encoding.UTF8.GetString(buffer.ToArray());return new AvailableUpdate{release=UpdateRelease.ParseSigned(data,PublicKey()),envelope=data};
    }}
   }}}
  }
  /// <summary>下载并校验更新；失败或取消都会删除半更新包。</summary>
- public static async System.Threading.Tasks.Task<string> Download(string root,AvailableUpdate update,Action<string> progress,System.Threading.CancellationToken cancellation){
+ public static async Task<string> Download(string root,AvailableUpdate update,Action<string> progress,CancellationToken cancellation){
   UpdatePackage package=update.release.Select(ClientVersion.Load(root));
   string work=Path.Combine(root,"data","updates",Guid.NewGuid().ToString("N"));UpdateFiles.NoLinks(work);Directory.CreateDirectory(work);string archive=Path.Combine(work,"download.zip");
   try{
-   using(var timeout=System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellation)){timeout.CancelAfter(TimeSpan.FromMinutes(10));var token=timeout.Token;using(var http=Http())using(var response=await http.GetAsync(package.url,HttpCompletionOption.ResponseHeadersRead,token))using(token.Register(response.Dispose)){
+   using(var timeout=CancellationTokenSource.CreateLinkedTokenSource(cancellation)){timeout.CancelAfter(TimeSpan.FromMinutes(10));var token=timeout.Token;using(var http=Http())using(var response=await http.GetAsync(package.url,HttpCompletionOption.ResponseHeadersRead,token))using(token.Register(response.Dispose)){
    response.EnsureSuccessStatusCode();if(response.Content.Headers.ContentLength.HasValue&&response.Content.Headers.ContentLength.Value!=package.size)throw new InvalidDataException("更新包大小不匹配");
     using(var stream=await response.Content.ReadAsStreamAsync())using(var disk=new FileStream(archive,FileMode.CreateNew,FileAccess.Write,FileShare.None,65536,true)){byte[] buffer=new byte[65536];long done=0;int count,lastPercent=-1;
      while((count=await stream.ReadAsync(buffer,0,buffer.Length,token))>0){done+=count;if(done>package.size)throw new InvalidDataException("更新包大小异常");await disk.WriteAsync(buffer,0,count,token);int percent=(int)(done*100/package.size);if(percent!=lastPercent){lastPercent=percent;progress("正在下载更新 "+percent+"%（"+(package.size/1048576.0).ToString("0.0")+" MB）");}}
@@ -40,7 +43,7 @@ static class ClientUpdate {
     return work;
   }catch{if(File.Exists(archive))File.Delete(archive);cancellation.ThrowIfCancellationRequested();throw;}
  }
- public static async System.Threading.Tasks.Task StartUpdater(string work){using(Process process=Process.Start(new ProcessStartInfo(Path.Combine(work,"AI-Workbench-Updater.exe"),"--apply \""+Path.Combine(work,"request.json")+"\""){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,WorkingDirectory=work})){
+ public static async Task StartUpdater(string work){using(Process process=Process.Start(new ProcessStartInfo(Path.Combine(work,"AI-Workbench-Updater.exe"),"--apply \""+Path.Combine(work,"request.json")+"\""){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,WorkingDirectory=work})){
    for(int i=0;i<240;i++){if(File.Exists(Path.Combine(work,"ready")))return;if(process.HasExited)throw new Exception("更新准备失败，请稍后重试（详情见 data/update-result.json）");await Task.Delay(250);}
    if(!process.HasExited){process.Kill();process.WaitForExit(3000);}throw new Exception("准备更新超时，已保持当前版本");}
  }

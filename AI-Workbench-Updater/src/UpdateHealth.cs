@@ -2,15 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 
 internal static class UpdateHealth {
     public static void CheckBackend(string root) {
         string workspace = Path.Combine(root, "data", "updates", "preflight-" + Guid.NewGuid().ToString("N"));
         UpdateFiles.NoLinks(workspace);
         Directory.CreateDirectory(workspace);
-        System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         string machineId = "update-check-" + Guid.NewGuid().ToString("N");
         ProcessStartInfo info = new ProcessStartInfo(Path.Combine(root, "runtime", "python.exe"), "-m workbench.server") {
@@ -23,11 +28,11 @@ internal static class UpdateHealth {
         info.EnvironmentVariables["AI_WORKBENCH_EXPECTED_MACHINE_ID"] = machineId;
         info.EnvironmentVariables["AI_WORKBENCH_UPDATE_CHECK"] = "preflight";
         using (Process process = Process.Start(info)) {
-            using (System.Net.Http.HttpClient http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { UseProxy = false, AllowAutoRedirect = false })) {
-                System.Threading.Tasks.Task<string> stderr = process.StandardError.ReadToEndAsync();
+            using (HttpClient http = new HttpClient(new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false })) {
+                Task<string> stderr = process.StandardError.ReadToEndAsync();
                 process.StandardOutput.ReadToEndAsync();
                 http.Timeout = TimeSpan.FromSeconds(2);
-                System.Diagnostics.Stopwatch timer = System.Diagnostics.Stopwatch.StartNew();
+                Stopwatch timer = Stopwatch.StartNew();
                 try {
                     while (timer.Elapsed < TimeSpan.FromSeconds(30)) {
                         if (process.HasExited) {
@@ -40,10 +45,10 @@ internal static class UpdateHealth {
                             if ((string)data["app_id"] == "local-ai-workbench" && (string)machine["id"] == machineId) {
                                 return;
                             }
-                        } catch (System.Net.Http.HttpRequestException) {
-                        } catch (System.Threading.Tasks.TaskCanceledException) {
+                        } catch (HttpRequestException) {
+                        } catch (TaskCanceledException) {
                         }
-                        System.Threading.Thread.Sleep(200);
+                        Thread.Sleep(200);
                     }
                     throw new Exception("新版后台启动检查超时");
                 } finally {
@@ -64,8 +69,7 @@ internal static class UpdateHealth {
         try {
             using (Process process = Process.GetProcessById(record.pid)) {
                 if (process.HasExited) return;
-                DateTime started = process.StartTime;
-                if (started.ToUniversalTime().Ticks != record.started || !String.Equals(process.MainModule.FileName, Path.Combine(root, "runtime", "pythonw.exe"), StringComparison.OrdinalIgnoreCase)) {
+                if (process.StartTime.ToUniversalTime().Ticks != record.started || !String.Equals(process.MainModule.FileName, Path.Combine(root, "runtime", "pythonw.exe"), StringComparison.OrdinalIgnoreCase)) {
                     return;
                 }
                 process.Kill();

@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
 static class Updater
@@ -108,7 +109,7 @@ static class Updater
                     throw new InvalidDataException("更新请求无效");
                 }
                 var release = UpdateRelease.ParseSigned(request.envelope, Key());
-                if (release.minUpdater > 1)
+                if (release.minUpdater > ClientUpdate.Protocol)
                 {
                     throw new Exception("本次为重大升级，请从网页下载安装最新版");
                 }
@@ -222,13 +223,13 @@ static class UpdateJson
 {
     public static string Write(object value)
     {
-        var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+        var serializer = new JavaScriptSerializer();
         serializer.MaxJsonLength = 4 * 1024 * 1024;
         return serializer.Serialize(value);
     }
     public static T Read<T>(string value)
     {
-        var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+        var serializer = new JavaScriptSerializer();
         serializer.MaxJsonLength = 4 * 1024 * 1024;
         return serializer.Deserialize<T>(value);
     }
